@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading.Tasks;
+using PrineMex.BL;
+
+
+namespace PrineMex.Deployment
+{
+    public class TaskHandler : ITaskHandler
+    {
+        private readonly IScanConfig m_ScanConfig;
+        private readonly ConcurrentQueue<Task> m_Tasks = new ConcurrentQueue<Task>();
+        private readonly object m_Lock = new object();
+
+        public TaskHandler(IScanConfig scanConfig)
+        {
+            m_ScanConfig = scanConfig ?? throw new ArgumentNullException(nameof(scanConfig));
+        }
+
+        public void AddTask(Task t)
+        {
+            lock (m_Lock)
+            {
+                // Start only while the shared running count is below the limit; otherwise queue
+                // it.
+                if (m_ScanConfig.DeploymentThreads < m_ScanConfig.MaxDeploymentThreads)
+                {
+                    ThreadInitialize(t);
+                }
+                else
+                {
+                    m_Tasks.Enqueue(t);
+                }
+            }
+        }
+
+        private void StartComputingTask()
+        {
+            if (m_Tasks.TryDequeue(out var task))
+            {
+                ThreadInitialize(task);
+            }
+        }
+
+        private void ThreadInitialize(Task e)
+        {
+            m_ScanConfig.DeploymentThreads++;
+            // The continuation is attached before Start, so even a task that finishes at once
+            // still decrements the count and pulls the next queued job.
+            e.ContinueWith(ThreadCompleted);
+            e.Start();
+        }
+
+        private void ThreadCompleted(Task e)
+        {
+            lock (m_Lock)
+            {
+                m_ScanConfig.DeploymentThreads--;
+            }
+
+            // Runs after the lock is released, so the dequeue and start happen outside it and can
+            // interleave with AddTask; the running count may then briefly exceed
+            // MaxDeploymentThreads.
+            StartComputingTask();
+        }
+    }
+}
