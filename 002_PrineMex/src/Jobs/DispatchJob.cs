@@ -24,8 +24,6 @@ using PrineMex.Threading;
 using PrineMex.Domain;
 using PrineMex.Domain.Scanning;
 using PrineMex.Utilities.Exceptions;
-using PrineMex.Utilities.Collections;
-using PrineMex.BaseClasses;
 
 namespace PrineMex.Jobs;
 

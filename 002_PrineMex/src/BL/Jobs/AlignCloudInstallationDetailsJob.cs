@@ -13,6 +13,17 @@ namespace PrineMex.BL.Jobs
         private readonly ICloudSyncStatusManager _cloudSyncStatusManager;
         private readonly PrineMex.Config.ScanConfiguration _scanConfiguration;
 
+        public AlignCloudInstallationDetailsJob(PrineMex.Config.ScanConfiguration scanConfiguration,
+            ICloudApiManager cloudApiManager, ICloudSyncStatusManager cloudSyncStatusManager) : base(
+            TimeSpan.FromHours(1.0), null, extentJobs: true)
+        {
+            _scanConfiguration = scanConfiguration ?? throw new ArgumentNullException(nameof(scanConfiguration));
+            _cloudApiManager = cloudApiManager ?? throw new ArgumentNullException(nameof(cloudApiManager));
+            _cloudSyncStatusManager = cloudSyncStatusManager ?? throw new ArgumentNullException(nameof(cloudSyncStatusManager));
+            // Aligns at startup, then every hour.
+            TriggerOnStartup = true;
+        }
+
         public override void Execute(JobExecutionResultEventArgs e)
         {
             CloudConfiguration cloudConfiguration = _cloudApiManager.GetCloudConfiguration(_scanConfiguration.ThisServer);
