@@ -27,7 +27,7 @@ public class CloudServiceAgent : ICloudApiManager, ICloudSyncStatusManager
 
   public void SyncFqdnToCloudIfChangedForSyncServer(CloudConfiguration configuration)
   {
-    var fqdn = Dns.GetHostEntry(string.Empty).HostName;
+    var fqdn = Dns.GetHostEntry(Dns.GetHostName()).HostName;
     if (fqdn == syncedFqdn)
       return;
     syncedFqdn = fqdn;

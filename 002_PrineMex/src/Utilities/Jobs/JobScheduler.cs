@@ -48,7 +48,7 @@ public class JobScheduler
 
   private static void Execute(JobDefinition job)
   {
-    Logger.LogSection(LogSection.NONE, LogLevel.Verbose, $"Running job {job.Name}");
+    Logger.LogSection(LogSection.NONE, LogLevel.Trace, $"Running job {job.Name}");
     try
     {
       job.Execute(new JobExecutionResultEventArgs());
