@@ -201,8 +201,8 @@ public class DispatchTests
   [Fact]
   public void AnExcludedIpIsSkippedWithoutAPingAndCounted()
   {
-    var log = SnmpTests.Log(() => PingOnce("192.0.2.7"));
-    Assert.Contains("Skipped IP scan for IP 192.0.2.7 (IpAddressInRangeFound): the IP is in an excluded IP range", log);
+    var log = SnmpTests.Log(() => PingOnce("198.51.100.7"));
+    Assert.Contains("Skipped IP scan for IP 198.51.100.7 (IpAddressInRangeFound): the IP is in an excluded IP range", log);
     Assert.Equal(1, scanConfig.TotalProcessed);
     Assert.Empty(ComputerWaitQueue.Instance);
   }

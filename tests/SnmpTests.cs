@@ -48,7 +48,9 @@ public class SnmpTests
   [Fact]
   public void V2cGetAnswersEachOid()
   {
-    var answer = new SnmpV1V2Provider(SnmpVersion.Ver2, "127.0.0.1", "public", 2000).Get(Get(SysName, SysDescr));
+    var provider = new SnmpV1V2Provider(SnmpVersion.Ver2, "127.0.0.1", "public", 2000);
+    Assert.True(provider.Valid);
+    var answer = provider.Get(Get(SysName, SysDescr));
     Assert.Equal(Environment.MachineName, answer[SysName].ToString());
     Assert.Contains("Linux", answer[SysDescr].ToString());
   }

@@ -36,15 +36,16 @@ public class ComputerScanning : IComputerScanning
     var asset = info.ScanningAsset;
     var timeout = ConfigurationReader.GetIntSetting("SnmpTimeout");
     var user = ConfigurationReader.GetSetting("SnmpV3User");
-    SnmpProvider provider = string.IsNullOrEmpty(user)
-      ? new SnmpV1V2Provider(SnmpVersion.Ver2, asset.IpAddress, ConfigurationReader.GetSetting("SnmpCommunity"), timeout)
-      : new SnmpV3Provider(asset.IpAddress, user, ConfigurationReader.GetSetting("SnmpV3AuthPassword"),
-        ConfigurationReader.GetSetting("SnmpV3PrivacyPassword"), string.Empty, timeout,
-        (AuthenticationDigests) Enum.Parse(typeof(AuthenticationDigests), ConfigurationReader.GetSetting("SnmpV3Authentication")),
-        (PrivacyProtocols) Enum.Parse(typeof(PrivacyProtocols), ConfigurationReader.GetSetting("SnmpV3Privacy")));
+    SnmpProvider provider = null;
     try
     {
       scanProgressManager.UpdateScan(asset.AssetUnique, asset.ScanReference, ScanProgressType.Scanning);
+      provider = string.IsNullOrEmpty(user)
+        ? new SnmpV1V2Provider(SnmpVersion.Ver2, asset.IpAddress, ConfigurationReader.GetSetting("SnmpCommunity"), timeout)
+        : new SnmpV3Provider(asset.IpAddress, user, ConfigurationReader.GetSetting("SnmpV3AuthPassword"),
+          ConfigurationReader.GetSetting("SnmpV3PrivacyPassword"), string.Empty, timeout,
+          (AuthenticationDigests) Enum.Parse(typeof(AuthenticationDigests), ConfigurationReader.GetSetting("SnmpV3Authentication")),
+          (PrivacyProtocols) Enum.Parse(typeof(PrivacyProtocols), ConfigurationReader.GetSetting("SnmpV3Privacy")));
       var answer = provider.Valid ? provider.Get(new Pdu(PduType.Get) { VbList = { new Vb(SysName), new Vb(SysDescr) } }) : null;
       if (answer == null || !answer.TryGetValue(SysName, out var name) || name == null)
       {
@@ -66,7 +67,7 @@ public class ComputerScanning : IComputerScanning
     }
     catch (Exception ex)
     {
-      Logger.Error($"Error scanning {asset.AssetUnique}: ", ex);
+      Logger.Error($"Error scanning {asset.AssetUnique}:", ex);
     }
     finally
     {

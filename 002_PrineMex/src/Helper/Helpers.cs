@@ -32,10 +32,11 @@ public static class NetworkHelper
   /// </summary>
   public static string GetMacAddress(IPAddress address, out bool isRemote, int retries, bool allowRemote)
   {
-    var bytes = address.GetAddressBytes();
+    var target = address.GetAddressBytes();
     isRemote = !NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses)
-      .Any(u => u.IPv4Mask != null && u.Address.AddressFamily == address.AddressFamily && u.Address.GetAddressBytes()
-        .Select((b, i) => (b & u.IPv4Mask.GetAddressBytes()[i]) == (bytes[i] & u.IPv4Mask.GetAddressBytes()[i])).All(same => same));
+      .Where(local => local.IPv4Mask != null && local.Address.AddressFamily == address.AddressFamily)
+      .Any(local => local.Address.GetAddressBytes().Zip(local.IPv4Mask.GetAddressBytes(), (b, mask) => b & mask)
+        .SequenceEqual(target.Zip(local.IPv4Mask.GetAddressBytes(), (b, mask) => b & mask)));
     for (var i = 0; i < retries && (allowRemote || !isRemote); i++)
     {
       // /proc/net/arp: IP address, HW type, flags (0x2 once resolved), HW address, mask, device.

@@ -28,7 +28,7 @@ public static class Logger
   public static void Warn(string message) => LogSection(Logging.LogSection.NONE, LogLevel.Important, message);
 
   public static void Error(string message, Exception exception) =>
-    LogSection(Logging.LogSection.NONE, LogLevel.Error, message + exception);
+    LogSection(Logging.LogSection.NONE, LogLevel.Error, $"{message} {exception}");
 
   public static void DBG(Exception exception, string message) =>
     LogSection(Logging.LogSection.NONE, LogLevel.Verbose, exception, message);

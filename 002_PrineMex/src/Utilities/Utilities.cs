@@ -51,7 +51,7 @@ namespace PrineMex.Utilities.Threading
     }
 
     private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e) =>
-      Logger.Error("Unhandled exception: ", e.ExceptionObject as Exception);
+      Logger.Error("Unhandled exception:", e.ExceptionObject as Exception);
   }
 }
 

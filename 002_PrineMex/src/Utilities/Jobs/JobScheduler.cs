@@ -55,7 +55,7 @@ public class JobScheduler
     }
     catch (Exception ex)
     {
-      Logger.Error($"Error running job {job.Name}: ", ex);
+      Logger.Error($"Error running job {job.Name}:", ex);
     }
   }
 }
