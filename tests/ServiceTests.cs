@@ -224,6 +224,20 @@ public class DispatchTests
   }
 
   [Fact]
+  public void AComputerThreadPastItsTimeoutIsAborted()
+  {
+    ComputerWaitQueue.Instance.Enqueue(new ScanningAsset { AssetUnique = "STUCK", IpAddress = "127.0.0.2", ScanReference = "scan-3" });
+    job.Execute(new JobExecutionResultEventArgs());
+    var thread = threads.MyThreadList.Single().TheThread;
+    job.ComputerThreadTimeout = TimeSpan.Zero;
+    job.Execute(new JobExecutionResultEventArgs());
+    Assert.True(thread.Join(1000));
+    Assert.Empty(threads.MyThreadList);
+    Assert.Empty(processTable.ProcessTable);
+    Assert.Empty(scanProgress.Scans);
+  }
+
+  [Fact]
   public void ADeviceThatDoesNotAnswerIsNotSaved()
   {
     var asset = new ScanningAsset { AssetUnique = "SILENT", IpAddress = "127.0.0.2", ScanReference = "scan-2" };
