@@ -53,7 +53,7 @@ public class ComputerScanning : IComputerScanning
         return;
       }
       Logger.LogSection(LogSection.SCAN_SNMP, LogLevel.Informational, $"SNMP answer from {asset.IpAddress}: {name}");
-      using var connection = DateTimeService.Open();
+      using var connection = Database.Open();
       using var command = new SqliteCommand(
         "INSERT INTO tblAssets (AssetUnique, AssetName, IPAddress, Description, Lastseen) VALUES (@unique, @name, @ip, @description, @lastseen) " +
         "ON CONFLICT (AssetUnique) DO UPDATE SET AssetName = excluded.AssetName, IPAddress = excluded.IPAddress, " +

@@ -45,7 +45,7 @@ public class MemoryHelper : IMemoryHelper
 /// <summary>
 /// The database that the service and the web console share, named by the Database setting.
 /// </summary>
-public class DateTimeService : IDateTimeService
+public static class Database
 {
   public static SqliteConnection Open()
   {
@@ -53,13 +53,16 @@ public class DateTimeService : IDateTimeService
     connection.Open();
     return connection;
   }
+}
 
+public class DateTimeService : IDateTimeService
+{
   /// <summary>
   /// The database's clock, in UTC.
   /// </summary>
   public DateTime GetDatabaseDateTime()
   {
-    using var connection = Open();
+    using var connection = Database.Open();
     using var command = new SqliteCommand("SELECT datetime('now')", connection);
     return DateTime.Parse((string) command.ExecuteScalar());
   }
