@@ -35,13 +35,15 @@ public class JobScheduler
     var next = DateTime.UtcNow + (job.TriggerOnStartup ? TimeSpan.Zero : job.InitialDelay);
     while (!stopping.WaitOne(next > DateTime.UtcNow ? next - DateTime.UtcNow : TimeSpan.Zero))
     {
-      next += job.Interval;
-      if (!job.ExtentJobs)
-        ThreadPool.QueueUserWorkItem(_ => Execute(job));
-      else
+      if (job.ExtentJobs)
       {
         Execute(job);
         next = DateTime.UtcNow + job.Interval;
+      }
+      else
+      {
+        ThreadPool.QueueUserWorkItem(_ => Execute(job));
+        next += job.Interval;
       }
     }
   }
