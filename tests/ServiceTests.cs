@@ -140,6 +140,19 @@ public class JobTests
     Assert.Equal(scanConfig.MaxDeploymentThreads, started);
     gate.Set();
     Assert.True(SpinWait.SpinUntil(() => started == 5 && scanConfig.DeploymentThreads == 0, 5000));
+
+    // Tasks that end while others are added keep the running count within the limit and exact.
+    int running = 0, most = 0, done = 0;
+    Parallel.For(0, 2000, _ => taskHandler.AddTask(new Task(() =>
+    {
+      var now = Interlocked.Increment(ref running);
+      lock (tasks)
+        most = Math.Max(most, now);
+      Interlocked.Decrement(ref running);
+      Interlocked.Increment(ref done);
+    })));
+    Assert.True(SpinWait.SpinUntil(() => done == 2000 && scanConfig.DeploymentThreads == 0, 10000), $"{done} done, {scanConfig.DeploymentThreads} counted");
+    Assert.InRange(most, 1, scanConfig.MaxDeploymentThreads);
   }
 
   [Fact]

@@ -70,11 +70,16 @@ public class SnmpTests
     var table = new SnmpV1V2Provider(SnmpVersion.Ver2, "127.0.0.1", "public", 2000).GetBulk("1.3.6.1.2.1.2.2", 1000);
     Assert.Contains(new Oid("1.3.6.1.2.1.2.2.1.2.1"), table.Keys);
     Assert.All(table.Keys, oid => Assert.StartsWith("1.3.6.1.2.1.2.2.", oid.ToString()));
+    // tcpRtoAlgorithm's walk keeps only its own value, not its tenth neighbour tcpInSegs.
+    var scalar = new SnmpV1V2Provider(SnmpVersion.Ver2, "127.0.0.1", "public", 2000).GetBulk("1.3.6.1.2.1.6.1", 1000);
+    Assert.Equal([new Oid("1.3.6.1.2.1.6.1.0")], scalar.Keys);
   }
 
   [Theory]
   [InlineData("shauser", AuthenticationDigests.SHA1, PrivacyProtocols.Aes)]
   [InlineData("md5user", AuthenticationDigests.MD5, PrivacyProtocols.Des)]
+  // A DES setting for an AES user gets its answer through the CFB fallback.
+  [InlineData("shauser", AuthenticationDigests.SHA1, PrivacyProtocols.Des)]
   public void V3GetIsAuthenticatedAndEncrypted(string user, AuthenticationDigests digest, PrivacyProtocols privacy)
   {
     using var provider = new SnmpV3Provider("127.0.0.1", user, "authpass123", "privpass123", "", 2000, digest, privacy);

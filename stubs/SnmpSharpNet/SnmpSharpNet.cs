@@ -2,9 +2,9 @@
 // providers call, doing real SNMP over UDP. v1 and v2c send a community; v3 (UdpTarget, Usm.cs)
 // follows RFC 3414 and RFC 3826.
 // In this replacement AuthenticationDigests.Default is MD5 and PrivacyProtocols.Default is DES,
-// RFC 3414's own protocols; the security level follows from which secrets are set. Des and CBC_DES
-// are both DES-CBC, Aes and CFB_AES128 both AES-128-CFB: with 128-bit keys there is no key to
-// expand, so a CFB fallback sends the same cipher again.
+// RFC 3414's own protocols; the security level follows from which secrets are set. Des is DES-CBC,
+// Aes and CFB_AES128 both AES-128-CFB: with 128-bit keys there is no key to expand, so an Aes
+// provider's CFB fallback sends the same cipher again.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ public enum PduType { Get = 0xA0, GetNext = 0xA1, Response = 0xA2, GetBulk = 0xA
 
 public enum AuthenticationDigests { Default, MD5, SHA1 }
 
-public enum PrivacyProtocols { Default, Des, Aes, CBC_DES, CFB_AES128 }
+public enum PrivacyProtocols { Default, Des, Aes, CFB_AES128 }
 
 public class SnmpException(string message) : Exception(message);
 

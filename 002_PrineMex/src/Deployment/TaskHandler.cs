@@ -56,12 +56,11 @@ namespace PrineMex.Deployment
             lock (m_Lock)
             {
                 m_ScanConfig.DeploymentThreads--;
-            }
 
-            // Runs after the lock is released, so the dequeue and start happen outside it and can
-            // interleave with AddTask; the running count may then briefly exceed
-            // MaxDeploymentThreads.
-            StartComputingTask();
+                // The dequeue and start hold the same lock as AddTask, so the running count stays
+                // within MaxDeploymentThreads.
+                StartComputingTask();
+            }
         }
     }
 }

@@ -213,9 +213,11 @@ public class DispatchJob : JobDefinition
       if (newScanIp != null)
         try
         {
-          // IpProcessList marks the IP as in flight. It is removed under ipWaitQueue.LockObject,
-          // both in the thread's finally block and when a stuck thread is aborted.
-          scanProgressManager.IpProcessList.Add(newScanIp.IPToPing);
+          // IpProcessList marks the IP as in flight. It is added and removed under
+          // ipWaitQueue.LockObject: here, in the thread's finally block and when a stuck thread is
+          // aborted.
+          lock (ipWaitQueue.LockObject)
+            scanProgressManager.IpProcessList.Add(newScanIp.IPToPing);
           scanProgressManager.UpdateScan(newScanIp.IPToPing, newScanIp.IPToPing, ScanProgressType.Pinging);
           Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, "Add IP scanning thread for " + newScanIp.IPToPing);
 

@@ -129,9 +129,8 @@ public class SnmpV1V2Provider : SnmpProvider
                 // the walk moves forward even when the page ran past root.
                 currentRoot = res.Last().Key.ToString();
                 
-                // This is a plain substring test on the OID text, so an OID that only contains
-                // root somewhere else in its text also passes.
-                res = res.Where(e => e.Key.ToString().Contains(root)).ToDictionary(e => e.Key, e => e.Value);
+                // Only OIDs under root pass, not a sibling such as root's tenth neighbour.
+                res = res.Where(e => e.Key.ToString().StartsWith(root + ".")).ToDictionary(e => e.Key, e => e.Value);
                 // A repeated OID adds no new entry, so a page of repeats ends the loop through the
                 // count check.
                 results.AddRange(res, true);

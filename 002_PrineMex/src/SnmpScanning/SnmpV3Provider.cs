@@ -333,7 +333,7 @@ public class SnmpV3Provider : SnmpProvider, IDisposable
     {
         return _privacyProtocol switch
         {
-            PrivacyProtocols.Des => PrivacyProtocols.CBC_DES,
+            PrivacyProtocols.Des => PrivacyProtocols.CFB_AES128,
             PrivacyProtocols.Aes => PrivacyProtocols.CFB_AES128,
             _ => throw new InvalidOperationException($"Unexpected privacy protocol in CFB fallback: {_privacyProtocol}"),
         };
