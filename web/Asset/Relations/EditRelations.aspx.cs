@@ -20,8 +20,7 @@ public partial class Asset_Relations_EditRelations : LS.NoViewStatePage
 
         // If AssetID is missing or not an integer, the relation lists stay as the empty lists set
         // in their initializers, so the page renders with no relations instead of failing.
-        int assetID = 0;
-        if (int.TryParse(Request["AssetID"], out assetID))
+        if (int.TryParse(Request["AssetID"], out var assetID))
         {
             AssetRelationsParents = relationController.GetParentRelations(assetID);
             AssetRelationsChildren = relationController.GetChildRelations(assetID);
