@@ -225,13 +225,13 @@ public class DispatchTests
   {
     ComputerWaitQueue.Instance.Enqueue(new ScanningAsset { AssetUnique = "SNMP-TEST", IpAddress = "127.0.0.1", ScanReference = "scan-1" });
     job.Execute(new JobExecutionResultEventArgs());
-    var thread = threads.MyThreadList.Single();
+    var thread = threads.ComputerThreadList.Single();
     Assert.Equal("scan-1", thread.UniqueScanId);
     Assert.True(processTable.ProcessTable.ContainsKey("scan-1"));
     thread.TheThread.Join();
     Assert.Equal("127.0.0.1", TestDatabase.Scalar("SELECT IPAddress FROM tblAssets WHERE AssetUnique = @p0", "SNMP-TEST"));
     job.Execute(new JobExecutionResultEventArgs());
-    Assert.Empty(threads.MyThreadList);
+    Assert.Empty(threads.ComputerThreadList);
     Assert.Empty(processTable.ProcessTable);
     Assert.Empty(scanProgress.Scans);
   }
@@ -241,11 +241,11 @@ public class DispatchTests
   {
     ComputerWaitQueue.Instance.Enqueue(new ScanningAsset { AssetUnique = "STUCK", IpAddress = "127.0.0.2", ScanReference = "scan-3" });
     job.Execute(new JobExecutionResultEventArgs());
-    var thread = threads.MyThreadList.Single().TheThread;
+    var thread = threads.ComputerThreadList.Single().TheThread;
     job.ComputerThreadTimeout = TimeSpan.Zero;
     job.Execute(new JobExecutionResultEventArgs());
     Assert.True(thread.Join(1000));
-    Assert.Empty(threads.MyThreadList);
+    Assert.Empty(threads.ComputerThreadList);
     Assert.Empty(processTable.ProcessTable);
     Assert.Empty(scanProgress.Scans);
   }

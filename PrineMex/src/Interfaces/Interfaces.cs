@@ -21,9 +21,9 @@ public interface ISsdpDiscovery
 
 public interface IThreadListManager
 {
-  List<ScanThread> MyThreadList { get; }
+  List<ScanThread> ComputerThreadList { get; }
   List<ScanThread> IpThreadList { get; }
-  object LockMyThreadList { get; }
+  object LockComputerThreadList { get; }
   object LockIpThreadList { get; }
 }
 

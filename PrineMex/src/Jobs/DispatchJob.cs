@@ -51,12 +51,12 @@ public class DispatchJob : JobDefinition
   /// Reset whenever an IP thread is added or removed. A full IP pool whose value is older than
   /// IpThreadStuckTimeout triggers a service restart.
   /// </summary>
-  private DateTime myThreadStarted = DateTime.UtcNow;
+  private DateTime ipThreadListChanged = DateTime.UtcNow;
 
   /// <summary>
-  /// Plays the same role as myThreadStarted, but for the computer thread list.
+  /// Plays the same role as ipThreadListChanged, but for the computer thread list.
   /// </summary>
-  private DateTime myThreadStuck = DateTime.UtcNow;
+  private DateTime computerThreadListChanged = DateTime.UtcNow;
 
   /// <summary>
   /// Computer threads older than this are aborted, but only when the abort feature toggle is on.
@@ -144,8 +144,8 @@ public class DispatchJob : JobDefinition
     TriggerOnStartup = true;
 
     // Both lists start empty because threads from an earlier instance are not tracked by this job.
-    lock (this.threadListManager.LockMyThreadList)
-      this.threadListManager.MyThreadList.Clear();
+    lock (this.threadListManager.LockComputerThreadList)
+      this.threadListManager.ComputerThreadList.Clear();
     lock (this.threadListManager.LockIpThreadList)
       this.threadListManager.IpThreadList.Clear();
   }
@@ -178,24 +178,24 @@ public class DispatchJob : JobDefinition
   /// </summary>
   private void FillIpThreadList()
   {
-    var num = RemoveIpFromIpThreadList();
+    var ipThreadCount = RemoveIpFromIpThreadList();
     // Equality is only checked at a full pool. A pool that stays full with no add or remove since
-    // myThreadStarted counts as stuck. For example, with a 4 h timeout, a full pool unchanged
+    // ipThreadListChanged counts as stuck. For example, with a 4 h timeout, a full pool unchanged
     // since 08:00 restarts the service at the first run after 12:00.
-    if (num == scanConfig.IpScanThreads)
+    if (ipThreadCount == scanConfig.IpScanThreads)
     {
-      if (FeatureTogglesProvider.IsScanQueueStuckRestartEnabled && myThreadStarted < DateTime.UtcNow.Subtract(IpThreadStuckTimeout))
+      if (FeatureTogglesProvider.IsScanQueueStuckRestartEnabled && ipThreadListChanged < DateTime.UtcNow.Subtract(IpThreadStuckTimeout))
       {
         Logger.Warn("IP scanning queue seems to be stuck for too long => restarting service");
         WindowsService.RestartService(Constants.ServiceName);
       }
       else
-        Logger.LogSection(LogSection.Dispatch, LogLevel.Informational, $"Maximum number of IP scanning threads reached ({num})");
+        Logger.LogSection(LogSection.Dispatch, LogLevel.Informational, $"Maximum number of IP scanning threads reached ({ipThreadCount})");
     }
 
     // The loop ends when the pool is full or the wait queue is empty. An exception while adding a
     // thread does not consume a slot, so the next item is tried.
-    while (num < scanConfig.IpScanThreads)
+    while (ipThreadCount < scanConfig.IpScanThreads)
     {
       IpAddressToScan newScanIp = null;
       lock (ipWaitQueue.LockObject)
@@ -249,10 +249,9 @@ public class DispatchJob : JobDefinition
                 shouldPing = NetworkHelper.PingMachine(newScanIp.IPToPing, newScanIp.PingTimeOut, out ttl);
                 if (!shouldPing)
                 {
-                  var isRemote = false;
                   // A host that does not answer ICMP still counts as up if an ARP lookup returns a
                   // MAC address. That MAC is then stored on the asset.
-                  newScanIp.MacAddress = NetworkHelper.GetMacAddress(IPAddress.Parse(newScanIp.IPToPing), out isRemote, 2, false);
+                  newScanIp.MacAddress = NetworkHelper.GetMacAddress(IPAddress.Parse(newScanIp.IPToPing), out _, 2, false);
                   if (!string.IsNullOrEmpty(newScanIp.MacAddress))
                     shouldPing = true;
                   else
@@ -292,13 +291,13 @@ public class DispatchJob : JobDefinition
                 }
                 catch (Exception exception)
                 {
-                  var text2 = exception.GetInnermostExceptionMessage();
+                  var message = exception.GetInnermostExceptionMessage();
                   // Timeouts are logged as Important without the stack trace. Other errors are
                   // logged with the full exception.
-                  if (text2.CaseInsensitiveContains("The wait operation timed out"))
+                  if (message.CaseInsensitiveContains("The wait operation timed out"))
                     Logger.LogSection(LogSection.Dispatch, LogLevel.Important, "Error setting the asset during the pinger. An error occurred while executing the command definition. The wait operation timed out.");
                   else
-                    Logger.Error("Error setting the asset during the pinger: " + text2 + " ", exception);
+                    Logger.Error("Error setting the asset during the pinger: " + message + " ", exception);
                 }
                 finally
                 {
@@ -318,9 +317,9 @@ public class DispatchJob : JobDefinition
                 scanConfig.IncrementTotalProcessed();
               }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-              Logger.DBG(ex2, "Error during the pinger");
+              Logger.DBG(ex, "Error during the pinger");
             }
             finally
             {
@@ -340,20 +339,20 @@ public class DispatchJob : JobDefinition
           {
             threadListManager.IpThreadList.Add(thread);
             // Adding a thread counts as progress and resets the stuck timer.
-            myThreadStarted = DateTime.UtcNow;
+            ipThreadListChanged = DateTime.UtcNow;
             Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Add IP scanning thread for {newScanIp.IPToPing} (ID: {thread.TheThread.ManagedThreadId})");
           }
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-          Logger.DBG(ex2, "Error adding ip to ip thread list during dispatch");
+          Logger.DBG(ex, "Error adding ip to ip thread list during dispatch");
         }
 
       // The count is re-read from the list, because other code may also add or remove threads.
       lock (threadListManager.LockIpThreadList)
-        num = threadListManager.IpThreadList.Count;
-      if (num == scanConfig.IpScanThreads)
-        Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Maximum number of IP scanning threads reached ({num})");
+        ipThreadCount = threadListManager.IpThreadList.Count;
+      if (ipThreadCount == scanConfig.IpScanThreads)
+        Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Maximum number of IP scanning threads reached ({ipThreadCount})");
     }
   }
 
@@ -380,7 +379,7 @@ public class DispatchJob : JobDefinition
           if (!oldThread.TheThread.IsAlive)
           {
             threadListManager.IpThreadList.RemoveAt(i);
-            myThreadStarted = DateTime.UtcNow;
+            ipThreadListChanged = DateTime.UtcNow;
             Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Remove IP scanning thread for {ipAddress} (ID: {oldThread.TheThread.ManagedThreadId})");
             continue;
           }
@@ -391,7 +390,7 @@ public class DispatchJob : JobDefinition
           if (shouldAbortStuckThread)
           {
             threadListManager.IpThreadList.RemoveAt(i);
-            myThreadStarted = DateTime.UtcNow;
+            ipThreadListChanged = DateTime.UtcNow;
             Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Remove IP scanning thread for '{ipAddress}' (ID: {oldThread.TheThread.ManagedThreadId}) because it seems to be stuck");
 
             // The thread is removed from the list whether or not the abort succeeds. Progress and
@@ -424,24 +423,24 @@ public class DispatchJob : JobDefinition
   private void FillComputerThreadList()
   {
     RemoveAssetFromComputerThreadList();
-    var myThreadCount = 0;
-    lock (threadListManager.LockMyThreadList)
-      myThreadCount = threadListManager.MyThreadList.Count;
+    var computerThreadCount = 0;
+    lock (threadListManager.LockComputerThreadList)
+      computerThreadCount = threadListManager.ComputerThreadList.Count;
     // If the system lagged and threads are just not being scanned anymore (they still exist but their progress never
     // updates), restart the service. This will kill the scanning threads and restart the complete flow from scratch
     // again.
-    var shouldRestartServiceAndDumpAndKillComputerThreads = myThreadCount == scanConfig.ComputerThreads && FeatureTogglesProvider.IsScanQueueStuckRestartEnabled && myThreadStuck < DateTime.UtcNow.Subtract(ComputerThreadStuckTimeout);
+    var shouldRestartServiceAndDumpAndKillComputerThreads = computerThreadCount == scanConfig.ComputerThreads && FeatureTogglesProvider.IsScanQueueStuckRestartEnabled && computerThreadListChanged < DateTime.UtcNow.Subtract(ComputerThreadStuckTimeout);
     if (shouldRestartServiceAndDumpAndKillComputerThreads)
     {
       Logger.Warn("Computer scanning seems to be stuck for too long => restarting service");
       WindowsService.RestartService(Constants.ServiceName);
     }
-    else if (myThreadCount == scanConfig.ComputerThreads)
+    else if (computerThreadCount == scanConfig.ComputerThreads)
     {
-      Logger.LogSection(LogSection.Dispatch, LogLevel.Informational, $"Maximum number of computer scanning threads reached ({myThreadCount})");
+      Logger.LogSection(LogSection.Dispatch, LogLevel.Informational, $"Maximum number of computer scanning threads reached ({computerThreadCount})");
     }
 
-    while (myThreadCount < scanConfig.ComputerThreads)
+    while (computerThreadCount < scanConfig.ComputerThreads)
     {
       ScanningAsset newScanAsset = null;
       lock (computerWaitQueue.LockObject)
@@ -472,7 +471,7 @@ public class DispatchJob : JobDefinition
                                     !processTableManager.ProcessTable.ContainsKey(newScanAsset.ScanReference);
             if (shouldAddProcess)
               processTableManager.ProcessTable.Add(newScanAsset.ScanReference,
-                new ValueTuple<string, string>(newScanAsset.AssetUnique.ToLower(), newScanAsset.IpAddress));
+                (newScanAsset.AssetUnique.ToLower(), newScanAsset.IpAddress));
           }
           catch (Exception ex)
           {
@@ -489,10 +488,10 @@ public class DispatchJob : JobDefinition
           {
             ScanningAsset = newScanAsset
           });
-          lock (threadListManager.LockMyThreadList)
+          lock (threadListManager.LockComputerThreadList)
           {
-            threadListManager.MyThreadList.Add(thread);
-            myThreadStuck = DateTime.UtcNow;
+            threadListManager.ComputerThreadList.Add(thread);
+            computerThreadListChanged = DateTime.UtcNow;
             Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Add computer scanning thread for '{newScanAsset.AssetUnique}' (ID: {thread.TheThread.ManagedThreadId})");
           }
         }
@@ -502,10 +501,10 @@ public class DispatchJob : JobDefinition
         }
       }
 
-      lock (threadListManager.LockMyThreadList)
-        myThreadCount = threadListManager.MyThreadList.Count;
-      if (myThreadCount == scanConfig.ComputerThreads)
-        Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Maximum number of computer scanning threads reached ({myThreadCount})");
+      lock (threadListManager.LockComputerThreadList)
+        computerThreadCount = threadListManager.ComputerThreadList.Count;
+      if (computerThreadCount == scanConfig.ComputerThreads)
+        Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Maximum number of computer scanning threads reached ({computerThreadCount})");
     }
   }
 
@@ -514,22 +513,22 @@ public class DispatchJob : JobDefinition
   /// </summary>
   private void RemoveAssetFromComputerThreadList()
   {
-    var list = new List<string>();
+    var removedScanIds = new List<string>();
     var threadCutoff = DateTime.UtcNow.Subtract(ComputerThreadTimeout);
-    lock (threadListManager.LockMyThreadList)
+    lock (threadListManager.LockComputerThreadList)
     {
       try
       {
-        for (var i = threadListManager.MyThreadList.Count - 1; i >= 0; i--)
+        for (var i = threadListManager.ComputerThreadList.Count - 1; i >= 0; i--)
         {
-          var oldThread = threadListManager.MyThreadList[i];
+          var oldThread = threadListManager.ComputerThreadList[i];
           if (!oldThread.TheThread.IsAlive)
           {
             // Ids are collected and removed from the process table after the thread-list lock is
             // released, so both locks are never held at once.
-            list.Add(MyStrings.LCase(oldThread.UniqueScanId));
-            threadListManager.MyThreadList.RemoveAt(i);
-            myThreadStuck = DateTime.UtcNow;
+            removedScanIds.Add(MyStrings.LCase(oldThread.UniqueScanId));
+            threadListManager.ComputerThreadList.RemoveAt(i);
+            computerThreadListChanged = DateTime.UtcNow;
             Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Remove computer scanning thread for '{oldThread.TheThread.Name}' (ID: {oldThread.TheThread.ManagedThreadId})");
             continue;
           }
@@ -537,9 +536,9 @@ public class DispatchJob : JobDefinition
           var shouldAbortStuckThread = FeatureTogglesProvider.IsScanQueueStuckAbortThreadsEnabled && oldThread.StartTime < threadCutoff;
           if (shouldAbortStuckThread)
           {
-            list.Add(MyStrings.LCase(oldThread.UniqueScanId));
-            threadListManager.MyThreadList.RemoveAt(i);
-            myThreadStuck = DateTime.UtcNow;
+            removedScanIds.Add(MyStrings.LCase(oldThread.UniqueScanId));
+            threadListManager.ComputerThreadList.RemoveAt(i);
+            computerThreadListChanged = DateTime.UtcNow;
             Logger.LogSection(LogSection.Dispatch, LogLevel.Verbose, $"Remove computer scanning thread for '{oldThread.TheThread.Name}' (ID: {oldThread.TheThread.ManagedThreadId}) because it seems to be stuck");
 
             if (TryAbortThreadWithTimeout(oldThread, $"Error aborting computer scanning thread for '{oldThread.TheThread.Name}' (ID: {oldThread.TheThread.ManagedThreadId})"))
@@ -554,11 +553,11 @@ public class DispatchJob : JobDefinition
     }
 
     // An empty list means no process table lock is taken.
-    if (list.Count <= 0)
+    if (removedScanIds.Count <= 0)
       return;
     lock (processTableManager.LockProcessTable)
     {
-      foreach (var uniqueScanId in list)
+      foreach (var uniqueScanId in removedScanIds)
         try
         {
           if (processTableManager.ProcessTable.ContainsKey(uniqueScanId))

@@ -24,9 +24,9 @@ public class ScanThread
 
 public class ThreadListManager : IThreadListManager
 {
-  public List<ScanThread> MyThreadList { get; } = [];
+  public List<ScanThread> ComputerThreadList { get; } = [];
   public List<ScanThread> IpThreadList { get; } = [];
-  public object LockMyThreadList { get; } = new();
+  public object LockComputerThreadList { get; } = new();
   public object LockIpThreadList { get; } = new();
 }
 
