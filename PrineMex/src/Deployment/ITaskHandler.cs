@@ -7,5 +7,5 @@ namespace PrineMex.Deployment;
 /// </summary>
 public interface ITaskHandler
 {
-  void AddTask(Task t);
+  void AddTask(Task task);
 }

@@ -17,7 +17,7 @@ namespace PrineMex.Deployment
             m_ScanConfig = scanConfig ?? throw new ArgumentNullException(nameof(scanConfig));
         }
 
-        public void AddTask(Task t)
+        public void AddTask(Task task)
         {
             lock (m_Lock)
             {
@@ -25,11 +25,11 @@ namespace PrineMex.Deployment
                 // it.
                 if (m_ScanConfig.DeploymentThreads < m_ScanConfig.MaxDeploymentThreads)
                 {
-                    ThreadInitialize(t);
+                    ThreadInitialize(task);
                 }
                 else
                 {
-                    m_Tasks.Enqueue(t);
+                    m_Tasks.Enqueue(task);
                 }
             }
         }
@@ -42,16 +42,16 @@ namespace PrineMex.Deployment
             }
         }
 
-        private void ThreadInitialize(Task e)
+        private void ThreadInitialize(Task task)
         {
             m_ScanConfig.DeploymentThreads++;
             // The continuation is attached before Start, so even a task that finishes at once
             // still decrements the count and pulls the next queued job.
-            e.ContinueWith(ThreadCompleted);
-            e.Start();
+            task.ContinueWith(ThreadCompleted);
+            task.Start();
         }
 
-        private void ThreadCompleted(Task e)
+        private void ThreadCompleted(Task task)
         {
             lock (m_Lock)
             {

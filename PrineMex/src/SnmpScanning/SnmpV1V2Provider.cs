@@ -109,14 +109,14 @@ public class SnmpV1V2Provider : SnmpProvider
         var previousCount = 0;
         Dictionary<Oid, AsnType> results = [];
 
-        var tempFileName = Guid.NewGuid();
+        var taskId = Guid.NewGuid();
 
         var snmp = new SimpleSnmp(_ip, _port, _password);
 
         Logger.LogSection(
             LogSection.NONE,
             LogLevel.Trace,
-            $"Starting Bulk retrieval for $root {root} with expected size of {expectedSize}. TaskId:{tempFileName}");
+            $"Starting Bulk retrieval for $root {root} with expected size of {expectedSize}. TaskId:{taskId}");
 
         do
         {
@@ -142,7 +142,7 @@ public class SnmpV1V2Provider : SnmpProvider
         Logger.LogSection(
             LogSection.NONE,
             LogLevel.Trace,
-            $"Finished Bulk retrieval with {results.Count} elements found. TaskId:{tempFileName}");
+            $"Finished Bulk retrieval with {results.Count} elements found. TaskId:{taskId}");
 
         return results;
     }

@@ -1,3 +1,4 @@
+using PrineMex.Config;
 using PrineMex.Domain.Lec;
 using PrineMex.Domain.Lec.Enums;
 using PrineMex.LECServiceAgent.Interfaces.IBL;
@@ -11,9 +12,9 @@ namespace PrineMex.BL.Jobs
     {
         private readonly ICloudApiManager _cloudApiManager;
         private readonly ICloudSyncStatusManager _cloudSyncStatusManager;
-        private readonly PrineMex.Config.ScanConfiguration _scanConfiguration;
+        private readonly ScanConfiguration _scanConfiguration;
 
-        public AlignCloudInstallationDetailsJob(PrineMex.Config.ScanConfiguration scanConfiguration,
+        public AlignCloudInstallationDetailsJob(ScanConfiguration scanConfiguration,
             ICloudApiManager cloudApiManager, ICloudSyncStatusManager cloudSyncStatusManager) : base(
             TimeSpan.FromHours(1.0), null, extentJobs: true)
         {
