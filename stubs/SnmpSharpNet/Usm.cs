@@ -145,7 +145,7 @@ public class UdpTarget(IPAddress ip, int port, int timeout, int retries) : IDisp
       Array.Resize(ref scopedPdu, parameters.UsesAes ? scopedPdu.Length : (scopedPdu.Length + 7) / 8 * 8);
       scopedPdu = Ber.Tlv(4, parameters.Crypt(scopedPdu, privacy, boots, time, true));
     }
-    byte[] Message(byte[] authentication) => Ber.Tlv(0x30, Ber.Int(3),
+    byte[] Message(byte[] authentication) => Ber.Tlv(0x30, Ber.Int((int) SnmpVersion.Ver3),
       Ber.Tlv(0x30, Ber.Int(clone.RequestId), Ber.Int(65507),
         Ber.Tlv(4, [(byte) (4 | (authenticate ? 1 : 0) | (encrypt ? 2 : 0))]), Ber.Int(3)),
       Ber.Tlv(4, Ber.Tlv(0x30, Ber.Tlv(4, parameters.EngineId), Ber.Int(boots), Ber.Int(time),
